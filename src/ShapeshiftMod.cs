@@ -1616,6 +1616,18 @@ namespace MonsterShapeshift
         // ============================================================
         //  ABILITIES
         // ============================================================
+        /// <summary>
+        /// Goes limp like a corpse, or stands back up on the next call.
+        /// </summary>
+        private static void ToggleCorpse()
+        {
+            var rig = BoneLib.Player.RigManager?.physicsRig;
+            if (rig == null) return;
+            _dead = !_dead;
+            if (_dead) rig.RagdollRig(); else rig.UnRagdollRig();
+            Toast("Fake Corpse", _dead ? "Playing dead..." : "Stood back up!");
+        }
+
         private static void TpBehindRandom()
         {
             var list = OtherPlayers();
