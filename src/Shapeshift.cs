@@ -16,6 +16,8 @@ using Il2CppSLZ.Marrow.VFX;
 using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.Runtime;
 
+[assembly: MelonInfo(typeof(MonsterShapeshift.ShapeshiftMod), "MonsterShapeshift", "2.6.0", "Ralrovel")]
+
 namespace MonsterShapeshift
 {
     // ─────────────────────────────────────────────────────────────────
