@@ -160,20 +160,30 @@ namespace StandIn
         }
 
         /// <summary>A menu element by path, looked up from the open page, then from the root.</summary>
-        public static Element Find(string path)
+        public static Element Find(string path) => Find(path, out _);
+
+        private static Element Find(string path, out Page holder)
         {
             foreach (var start in new[] { Menu.CurrentPage, Page.Root })
             {
-                Page page = start; Element found = null;
+                Element found = null; holder = start;
                 foreach (var part in path.Split(" > "))
                 {
-                    found = page?.Elements.FirstOrDefault(e => e.Name == part) ?? page?.Elements.FirstOrDefault(e => e.Name.StartsWith(part));
+                    if (found != null) holder = found.SubPage;
+                    found = holder?.Elements.FirstOrDefault(e => e.Name == part) ?? holder?.Elements.FirstOrDefault(e => e.Name.StartsWith(part));
                     if (found == null) break;
-                    page = found.SubPage;
                 }
                 if (found != null) return found;
             }
-            return null;
+            holder = null; return null;
+        }
+
+        /// <summary>Goes to the page that holds the element, as a player would, before it is used.</summary>
+        private static Element Reach(string path)
+        {
+            var e = Find(path, out var holder);
+            if (e != null && holder != Menu.CurrentPage) Menu.OpenPage(holder);
+            return e;
         }
 
         /// <summary>Runs one typed command; false on quit.</summary>
@@ -190,14 +200,14 @@ namespace StandIn
                 switch (verb)
                 {
                     case "press":
-                        var e = Find(rest);
+                        var e = Reach(rest);
                         if (e == null) Log("no such element: " + rest); else e.Press();
                         break;
                     case "set":
                         for (int i = rest.LastIndexOf(' '); ; i = rest.LastIndexOf(' ', i - 1))
                         {
                             if (i <= 0) { Log("no such element: " + rest); break; }
-                            var el = Find(rest.Substring(0, i));
+                            var el = Reach(rest.Substring(0, i));
                             if (el != null) { el.Set(rest.Substring(i + 1)); break; }
                         }
                         break;
