@@ -84,6 +84,9 @@ namespace MonsterShapeshift.Tests
             Assert.Contains("CustomSoundBarcode = \"Lobby.BeerBottle\"", Prefs);
             Run("press Monster Shapeshift > Test Blood + Gore Sound (Local)");
             Assert.Single(Said("spawn: Beer Bottle"));
+            Run("set Monster Shapeshift > Gaslight, Skull & Unmodded FX > Skull Drop on Explosion Custom_Prop_Barcode",
+                "set Custom Skull/Prop Barcode Lobby.BonePile", "press Monster Shapeshift > Test Blood + Gore Sound (Local)");
+            Assert.Single(Said("spawn: Bone Pile"));
         }
 
         [Fact]
