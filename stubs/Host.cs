@@ -40,7 +40,7 @@ namespace StandIn
 
         internal static void Log(string line) { Lines.Add(line); Echo?.Invoke(line); }
 
-        public static string Barcode(string title) => "Lobby." + title.Replace(" ", "");
+        private static string Barcode(string title) => "Lobby." + title.Replace(" ", "");
 
         /// <summary>Builds the level and lobby with the given player as the local one, then loads the mod.</summary>
         public static void Start(Assembly modAssembly, int local = 0)
@@ -114,7 +114,7 @@ namespace StandIn
             Lines.Clear();
         }
 
-        public static GameObject Box(string name, Vector3 center, Vector3 size)
+        private static GameObject Box(string name, Vector3 center, Vector3 size)
         {
             var go = GameObject.CreatePrimitive(PrimitiveType.Cube);
             go.name = name; go.transform.position = center; go.transform.localScale = size;

@@ -58,13 +58,12 @@ namespace LabFusion.Network
 
     public class MessageRoute
     {
-        public string Name { get; }
-        internal MessageRoute(string name) { Name = name; }
+        internal MessageRoute() { }
     }
 
     public static class CommonMessageRoutes
     {
-        public static readonly MessageRoute ReliableToOtherClients = new MessageRoute("ReliableToOtherClients");
+        public static readonly MessageRoute ReliableToOtherClients = new MessageRoute();
     }
 
     public static class MessageRelay

@@ -34,7 +34,6 @@ namespace UnityEngine
         public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
         public static Vector3 Cross(Vector3 a, Vector3 b) => new Vector3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
         public static Vector3 Scale(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
-        public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F2}, {1:F2}, {2:F2})", x, y, z);
     }
 
@@ -97,8 +96,7 @@ namespace UnityEngine
 
     public static class Random
     {
-        private static System.Random _r = new System.Random();
-        public static void InitState(int seed) { _r = new System.Random(seed); }
+        private static readonly System.Random _r = new System.Random();
         public static float value => (float)_r.NextDouble();
         public static float Range(float min, float max) => min + (float)_r.NextDouble() * (max - min);
         public static int Range(int min, int max) => max > min ? _r.Next(min, max) : min;
@@ -251,7 +249,6 @@ namespace UnityEngine
         public Vector3 localScale { get; set; } = Vector3.one;
         public Transform root => parent == null ? this : parent.root;
         public int childCount => children.Count;
-        public Transform GetChild(int i) => children[i];
         public Vector3 position
         {
             get => parent == null ? localPosition : parent.TransformPoint(localPosition);
@@ -431,11 +428,9 @@ namespace UnityEngine
     public class Texture2D : Texture
     {
         private readonly Color[] _px;
-        public int width { get; }
-        public int height { get; }
-        public Texture2D(int width, int height, TextureFormat format, bool mipChain) { this.width = width; this.height = height; _px = new Color[width * height]; }
-        public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < width && y < height) _px[y * width + x] = c; }
-        public Color GetPixel(int x, int y) => _px[y * width + x];
+        private readonly int _w, _h;
+        public Texture2D(int width, int height, TextureFormat format, bool mipChain) { _w = width; _h = height; _px = new Color[width * height]; }
+        public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < _w && y < _h) _px[y * _w + x] = c; }
         public void Apply() { }
     }
 
