@@ -45,33 +45,34 @@ namespace MelonLoader
             File.WriteAllLines(FilePath, Categories.SelectMany(c => new[] { $"[{c.Identifier}]" }.Concat(c.Entries.Select(e => $"{e.Identifier} = {e.Text}")).Append("")));
         }
 
-        /// <summary>The saved text of an entry, or null.</summary>
-        internal static string Saved(string category, string identifier)
+        /// <summary>The saved text of each entry of a category, read once when the category is created.</summary>
+        internal static Dictionary<string, string> Saved(string category)
         {
-            if (!File.Exists(FilePath)) return null;
+            var saved = new Dictionary<string, string>();
+            if (!File.Exists(FilePath)) return saved;
             string section = null;
             foreach (var raw in File.ReadAllLines(FilePath))
             {
                 string line = raw.Trim();
                 if (line.StartsWith("[")) { section = line.Trim('[', ']'); continue; }
                 int eq = line.IndexOf('=');
-                if (section == category && eq > 0 && line.Substring(0, eq).Trim() == identifier) return line.Substring(eq + 1).Trim();
+                if (section == category && eq > 0) saved[line.Substring(0, eq).Trim()] = line.Substring(eq + 1).Trim();
             }
-            return null;
+            return saved;
         }
     }
 
     public class MelonPreferences_Category
     {
         internal readonly List<MelonPreferences_Entry> Entries = new List<MelonPreferences_Entry>();
+        private readonly Dictionary<string, string> _saved;
         public string Identifier { get; }
-        internal MelonPreferences_Category(string identifier) { Identifier = identifier; }
+        internal MelonPreferences_Category(string identifier) { Identifier = identifier; _saved = MelonPreferences.Saved(identifier); }
 
         public MelonPreferences_Entry<T> CreateEntry<T>(string identifier, T default_value)
         {
             var entry = new MelonPreferences_Entry<T> { Identifier = identifier, Value = default_value };
-            string saved = MelonPreferences.Saved(Identifier, identifier);
-            if (saved != null) try { entry.Parse(saved); } catch (FormatException) { }
+            if (_saved.TryGetValue(identifier, out var saved)) try { entry.Parse(saved); } catch (FormatException) { }
             Entries.Add(entry);
             return entry;
         }
