@@ -33,6 +33,7 @@ namespace MonsterShapeshift.Tests
         protected static void Run(params string[] commands) { foreach (var c in commands) Host.Run(c); }
         protected static string[] Said(string prefix) => Host.Lines.Where(l => l.StartsWith(prefix)).ToArray();
         protected static RigManager Local => BoneLib.Player.RigManager;
+        protected static string[] Equipped => LabFusion.SDK.Points.PointItemManager.LoadedItems.Where(i => i.IsEquipped).Select(i => i.Barcode).ToArray();
         protected static int Count(string name) => Resources.FindObjectsOfTypeAll<Transform>().Count(t => t.name == name);
         protected string Prefs => File.ReadAllText(Path.Combine(Dir, "UserData", "MelonPreferences.cfg"));
         protected string AudioDir => Path.Combine(Dir, "UserData", "MonsterShapeshift", "Audio");

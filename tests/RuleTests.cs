@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using LabFusion.SDK.Points;
 using StandIn;
 using UnityEngine;
 using Xunit;
@@ -31,14 +30,14 @@ namespace MonsterShapeshift.Tests
         {
             Run("set Monster Shapeshift > Gaslight, Skull & Unmodded FX > Strip All Cosmetics as Monster false");
             Copy("Priya");
-            Assert.Equal(new[] { "Lobby.Cosmetic.Scarf" }, PointItemManager.LoadedItems.Where(i => i.IsEquipped).Select(i => i.Barcode));
+            Assert.Equal(new[] { "Lobby.Cosmetic.Scarf" }, Equipped);
             Copy("Theo");
             Run("press Monster Shapeshift > Revert to Monster Now");
-            Assert.Equal(new[] { "Lobby.Cosmetic.Horns" }, PointItemManager.LoadedItems.Where(i => i.IsEquipped).Select(i => i.Barcode));
+            Assert.Equal(new[] { "Lobby.Cosmetic.Horns" }, Equipped);
 
             Run("set Monster Shapeshift > Gaslight, Skull & Unmodded FX > Steal Cosmetics on Shapeshift false");
             Copy("Priya");
-            Assert.Equal(new[] { "Lobby.Cosmetic.Horns" }, PointItemManager.LoadedItems.Where(i => i.IsEquipped).Select(i => i.Barcode));
+            Assert.Equal(new[] { "Lobby.Cosmetic.Horns" }, Equipped);
         }
 
         [Fact]

@@ -11,8 +11,6 @@ namespace MonsterShapeshift.Tests
 {
     public class ShapeshiftTests : HostTest
     {
-        private static string[] Equipped => PointItemManager.LoadedItems.Where(i => i.IsEquipped).Select(i => i.Barcode).ToArray();
-
         [Fact]
         public void Job02_ShapeshiftRandomTakesTargetsAvatarNameCosmeticsAndRelaysStart()
         {
