@@ -306,10 +306,12 @@ namespace MonsterShapeshift
         }
 
         /// <summary>
-        /// Clears per-scene state because objects from the old scene are gone.
+        /// Ends an active disguise, then clears per-scene state because objects from the old scene
+        /// are gone.
         /// </summary>
         public override void OnSceneWasUnloaded(int b, string n)
         {
+            if (_disguised) Revert();
             _botCollapsed = _dead = _loopWait = _disguised = false;
             _disguiseName = _disguiseBc = "";
             _cachedGameBloodMat = null;
@@ -1968,6 +1970,8 @@ namespace MonsterShapeshift
                 if (rend != null && mat != null) rend.sharedMaterial = mat;
                 ps.Emit(cnt);
                 UnityEngine.Object.Destroy(go, life + 2.5f);
+                // The spray's material goes with it, after the mist that shares it.
+                if (mat != null) UnityEngine.Object.Destroy(mat, life + 2.5f);
 
                 // Only used when the scene has a particle system with a blood material to borrow.
                 Material gMat = FindInGameBloodMaterial();
@@ -2037,6 +2041,7 @@ namespace MonsterShapeshift
                         MeshRenderer mr = sg.GetComponent<MeshRenderer>(); if (mr != null) mr.sharedMaterial = sM;
                         AddSplat(new Splat { Go = sg, Mat = sM, Col = pC, Scale = os, Wall = Mathf.Abs(ht.normal.y) < 0.45f, Born = Time.unscaledTime, Life = life });
                     }
+                    UnityEngine.Object.Destroy(sM, life + 1f);
                 }
                 Material gMat = GlobMat();
                 for (int i=0; i<18; i++)
@@ -2051,6 +2056,7 @@ namespace MonsterShapeshift
                     Vector3 v = UnityEngine.Random.onUnitSphere * UnityEngine.Random.Range(3.2f, 8.8f); v.y += UnityEngine.Random.Range(0.8f, 3.6f);
                     AddSplat(new Splat { Go = g, Col = Color.white, Scale = os, Vel = v, Glob = true, Born = Time.unscaledTime, Life = life });
                 }
+                if (gMat != null) UnityEngine.Object.Destroy(gMat, life + 1f);
             }
             catch { }
         }
@@ -2067,6 +2073,7 @@ namespace MonsterShapeshift
                 float sc = UnityEngine.Random.Range(0.18f, 0.36f); Vector3 os = new Vector3(sc, sc, 1f); g.transform.localScale = os;
                 MeshRenderer mr = g.GetComponent<MeshRenderer>(); if (mr != null) mr.sharedMaterial = m;
                 AddSplat(new Splat { Go = g, Mat = m, Col = c, Scale = os, Born = Time.unscaledTime, Life = Mathf.Clamp(_stickSec.Value, 5f, 90f) });
+                UnityEngine.Object.Destroy(m, Mathf.Clamp(_stickSec.Value, 5f, 90f) + 1f);
             }
             catch { }
         }

@@ -215,12 +215,15 @@ namespace MonsterShapeshift.Tests
                 "recv 2 " + Hex(new ShapeshiftEventData { EventType = 0, Flags = 16, Duration = 30f, MonsterBarcode = "Lobby.FleshHorror" }),
                 "press Monster Shapeshift > Test Blood + Gore Sound (Local)", "unload");
             Assert.Equal("Mara", LocalPlayer.Metadata.Nickname.GetValue());
+            Assert.Equal("Flesh Horror", Local.AvatarCrate.Title);
+            Assert.Empty(Equipped);
+            Assert.Equal(1, Read(Said("relay: ").Last()).EventType);
             Assert.Equal(0, Count("ShapeshiftTestBot") + Count("ShapeshiftDecal") + Count("ShapeshiftGlob"));
             Run("look");
             Assert.Contains("player 2 Priya: Heavy | crown shown", Host.Lines);
             Run("press Monster Shapeshift > Check Current Status", "wait 31");
             Assert.Equal("toast: Status | Sync: ON | Bot: None", Assert.Single(Said("toast: Status")));
-            Assert.Empty(Said("toast: Monster Revealed!"));
+            Assert.Single(Said("toast: Monster Revealed!"));
         }
     }
 }
