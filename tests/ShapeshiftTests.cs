@@ -2,7 +2,6 @@ using System.Linq;
 using LabFusion.Entities;
 using LabFusion.Network;
 using LabFusion.Player;
-using LabFusion.SDK.Points;
 using StandIn;
 using UnityEngine;
 using Xunit;
@@ -103,7 +102,7 @@ namespace MonsterShapeshift.Tests
             Assert.Equal(1, Read(Assert.Single(Said("relay: "))).EventType);
             Assert.Equal(2, Said("spawn: Skeleton Skull").Length);
             Assert.Equal(5, Said("spawn: Blood Pack").Length);
-            Assert.DoesNotContain(PointItemManager.LoadedItems, i => i.IsEquipped);
+            Assert.Empty(Equipped);
             Assert.Equal("Mara", LocalPlayer.Metadata.Nickname.GetValue());
             Assert.Equal("Flesh Horror", Local.AvatarCrate.Title);
             Assert.Equal("toast: Monster Revealed! | Exploded out of Priya!", Host.Lines.Last());
@@ -190,7 +189,7 @@ namespace MonsterShapeshift.Tests
             Assert.Equal("Flesh Horror", Local.AvatarCrate.Title);
             Assert.Equal("Mara", LocalPlayer.Metadata.Nickname.GetValue());
             Run("wait 16");
-            Assert.DoesNotContain(Host.Lines, l => l.StartsWith("toast: Monster Revealed!"));
+            Assert.Empty(Said("toast: Monster Revealed!"));
         }
 
         [Fact]
@@ -200,7 +199,7 @@ namespace MonsterShapeshift.Tests
             Assert.False(Local.physicsRig.IsRagdoll);
             Run("set Quiet Popups (Hide Notifications) true", "press Monster Shapeshift > Fake Corpse (Play Dead Toggle)");
             Assert.True(Local.physicsRig.IsRagdoll);
-            Assert.DoesNotContain(Host.Lines, l => l.StartsWith("toast: "));
+            Assert.Empty(Said("toast: "));
             Run("press Monster Shapeshift > Test Blood + Gore Sound (Local)");
             Assert.True(Count("ShapeshiftDecal") > 0);
             Run("press Monster Shapeshift > Config Settings > Clear Active Blood Now");
