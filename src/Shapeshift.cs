@@ -31,7 +31,7 @@ namespace MonsterShapeshift
         public override string Author => "Ralrovel";
         public override Version Version => new Version(2, 6, 0);
         public override ConsoleColor Color => ConsoleColor.DarkRed;
-        protected override void OnModuleRegistered() { LabFusion.SDK.Modules.ModuleMessageManager.RegisterHandler<ShapeshiftEventMessage>(); }
+        protected override void OnModuleRegistered() { ModuleMessageManager.RegisterHandler<ShapeshiftEventMessage>(); }
         protected override void OnModuleUnregistered() { }
     }
 
@@ -78,7 +78,7 @@ namespace MonsterShapeshift
         {
             // Ignores messages without a sender and the local player's own echo, so a local event
             // is never handled twice.
-            if (!r.Sender.HasValue || r.Sender.Value == LabFusion.Player.PlayerIDManager.LocalSmallID) return;
+            if (!r.Sender.HasValue || r.Sender.Value == PlayerIDManager.LocalSmallID) return;
             var data = r.ReadData<ShapeshiftEventData>();
             // Drops the message if no event could be read.
             if (data == null) return;

@@ -1005,7 +1005,7 @@ namespace MonsterShapeshift
             if (!_stealCosm.Value || target?.PlayerID == null) return;
             try
             {
-                System.Type pimType = typeof(LabFusion.Player.LocalPlayer).Assembly.GetType("LabFusion.SDK.Points.PointItemManager");
+                Type pimType = typeof(LocalPlayer).Assembly.GetType("LabFusion.SDK.Points.PointItemManager");
                 if (pimType == null) return;
                 var items = GetPointItems(pimType);
                 // The real loadout is captured only when nothing is saved yet. A second shift
@@ -1038,7 +1038,7 @@ namespace MonsterShapeshift
                 }
                 // Items that expose IsEquipped(PlayerID) are asked directly. A failure on one item
                 // does not stop the others.
-                foreach (var item in items) { try { MethodInfo m = item.GetType().GetMethod("IsEquipped", BindingFlags.Public | BindingFlags.Instance, null, new Type[] { typeof(LabFusion.Player.PlayerID) }, null); if (m != null && (bool)m.Invoke(item, new object[] { target.PlayerID })) { string bc = PropStr(item, "Barcode"); if (!string.IsNullOrEmpty(bc)) targetActive.Add(bc); } } catch { } }
+                foreach (var item in items) { try { MethodInfo m = item.GetType().GetMethod("IsEquipped", BindingFlags.Public | BindingFlags.Instance, null, new Type[] { typeof(PlayerID) }, null); if (m != null && (bool)m.Invoke(item, new object[] { target.PlayerID })) { string bc = PropStr(item, "Barcode"); if (!string.IsNullOrEmpty(bc)) targetActive.Add(bc); } } catch { } }
                 // If nothing active was found, the local loadout is left untouched rather than
                 // stripped.
                 if (targetActive.Count > 0)
@@ -1059,7 +1059,7 @@ namespace MonsterShapeshift
         {
             try
             {
-                System.Type pimType = typeof(LabFusion.Player.LocalPlayer).Assembly.GetType("LabFusion.SDK.Points.PointItemManager");
+                Type pimType = typeof(LocalPlayer).Assembly.GetType("LabFusion.SDK.Points.PointItemManager");
                 if (pimType == null) return;
                 var items = GetPointItems(pimType);
                 if (_stripCosm.Value) { foreach (var item in items) if (PropBool(item, "IsEquipped")) SetPointItem(pimType, item, false); }
@@ -1079,12 +1079,12 @@ namespace MonsterShapeshift
         /// GetPointItems method. Null entries are dropped, and if nothing is found the list is
         /// empty.
         /// </summary>
-        private static List<object> GetPointItems(System.Type pim)
+        private static List<object> GetPointItems(Type pim)
         {
             var list = new List<object>();
             PropertyInfo prop = pim.GetProperty("LoadedItems", BindingFlags.Public | BindingFlags.Static) ?? pim.GetProperty("PointItems", BindingFlags.Public | BindingFlags.Static) ?? pim.GetProperty("Items", BindingFlags.Public | BindingFlags.Static);
             object src = prop?.GetValue(null) ?? pim.GetMethod("GetPointItems", BindingFlags.Public | BindingFlags.Static)?.Invoke(null, null);
-            if (src is System.Collections.IEnumerable e) foreach (var x in e) if (x != null) list.Add(x);
+            if (src is IEnumerable e) foreach (var x in e) if (x != null) list.Add(x);
             return list;
         }
 
@@ -1092,7 +1092,7 @@ namespace MonsterShapeshift
         /// Prefers a static SetEquipped(string, bool), then SetEquipped(item, bool). Otherwise it
         /// falls through to the instance methods, and both run if both exist.
         /// </summary>
-        private static void SetPointItem(System.Type pim, object item, bool eq)
+        private static void SetPointItem(Type pim, object item, bool eq)
         {
             try
             {
@@ -1113,7 +1113,7 @@ namespace MonsterShapeshift
         /// Both calls are looked up by name and skipped if absent. An exception in the first skips
         /// the second.
         /// </summary>
-        private static void SyncPointShop(System.Type pim)
+        private static void SyncPointShop(Type pim)
         {
             try { pim.GetMethod("SaveEquipped", BindingFlags.Public | BindingFlags.Static | BindingFlags.NonPublic)?.Invoke(null, null); pim.GetMethod("Internal_SyncEquipped", BindingFlags.Public | BindingFlags.Static | BindingFlags.NonPublic)?.Invoke(null, null); } catch { }
         }
@@ -1524,7 +1524,7 @@ namespace MonsterShapeshift
             pg.RemoveAll();
             pg.CreateFunction("[Use Built-In Default]", Color.gray, () => { toggleEntry.Value = false; fileEntry.Value = ""; _prefs.SaveToFile(false); RebuildAudioMenu(); Toast(label, "Using built-in sound."); });
             if (_wavFiles.Count == 0) pg.CreateFunction("No .wav files in folder!", new Color(1f, 0.35f, 0.35f), () => Toast("No .wav Files", "Put .wav files in:\nUserData/MonsterShapeshift/Audio"));
-            else foreach (var name in _wavFiles) { string cap = name; pg.CreateFunction(cap, new Color(0.75f, 1f, 0.85f), () => { fileEntry.Value = cap; toggleEntry.Value = true; _prefs.SaveToFile(false); RebuildAudioMenu(); AudioClip c = LoadWav(Path.Combine(_audioDir, cap)); if (c != null) PlaySfx(c, LocalTorso(), _sfxVol.Value, 0.1f); Toast(label + " Set", cap); }); }
+            else foreach (var name in _wavFiles) { pg.CreateFunction(name, new Color(0.75f, 1f, 0.85f), () => { fileEntry.Value = name; toggleEntry.Value = true; _prefs.SaveToFile(false); RebuildAudioMenu(); AudioClip c = LoadWav(Path.Combine(_audioDir, name)); if (c != null) PlaySfx(c, LocalTorso(), _sfxVol.Value, 0.1f); Toast(label + " Set", name); }); }
             Menu.OpenPage(pg);
         }
 
@@ -1553,7 +1553,7 @@ namespace MonsterShapeshift
             _horrorPg.CreateFloat("Twitch Time Before Burst (s)",    new Color(1f, 0.82f, 0.28f), _twitchSec.Value, 0.5f, 0.5f, 8f, v => { _twitchSec.Value = v; _prefs.SaveToFile(false); });
             _horrorPg.CreateFloat("Twitch Intensity",                new Color(1f, 0.82f, 0.28f), _twitchInt.Value, 0.2f, 0.4f, 2.5f, v => { _twitchInt.Value = v; _prefs.SaveToFile(false); });
             
-            _horrorPg.CreateEnum("Skull Drop on Explosion", new Color(0.85f, 0.88f, 0.94f), (SkullDropMode)_skullMode.Value, v => { _skullMode.Value = (int)(SkullDropMode)(object)v; _prefs.SaveToFile(false); });
+            _horrorPg.CreateEnum("Skull Drop on Explosion", new Color(0.85f, 0.88f, 0.94f), (SkullDropMode)_skullMode.Value, v => { _skullMode.Value = (int)(SkullDropMode)v; _prefs.SaveToFile(false); });
             _horrorPg.CreateFloat("Skull Despawn Time (sec)", new Color(0.85f, 0.88f, 0.94f), _skullSec.Value, 1f, 2f, 25f, v => { _skullSec.Value = v; _prefs.SaveToFile(false); });
             _horrorPg.CreateString("Custom Skull/Prop Barcode",      Color.white, _customSkullBc.Value ?? "", v => { _customSkullBc.Value = v?.Trim() ?? ""; _prefs.SaveToFile(false); });
             
@@ -1561,7 +1561,7 @@ namespace MonsterShapeshift
             _horrorPg.CreateInt("Unmodded Blood Burst Amount",       new Color(1f, 0.35f, 0.35f), _unmodBloodAmt.Value, 1, 1, 10, v => { _unmodBloodAmt.Value = v; _prefs.SaveToFile(false); });
             _horrorPg.CreateFunction("Pick In-Game Blood Crate",     new Color(1f, 0.4f, 0.4f), () => OpenCratePicker(_crateBloodPg, new[] { "Blood", "Gore", "Splatter", "Flesh", "Meat", "Gib" }, new[] { "Sword", "Gun", "Knife", "NPC", "Avatar" }, _customBloodBc, null, "Blood Crate"));
 
-            _horrorPg.CreateEnum("Unmodded Scary Sound", new Color(1f, 0.55f, 0.2f), (UnmodSoundMode)_unmodSoundMode.Value, v => { _unmodSoundMode.Value = (int)(UnmodSoundMode)(object)v; _prefs.SaveToFile(false); });
+            _horrorPg.CreateEnum("Unmodded Scary Sound", new Color(1f, 0.55f, 0.2f), (UnmodSoundMode)_unmodSoundMode.Value, v => { _unmodSoundMode.Value = (int)(UnmodSoundMode)v; _prefs.SaveToFile(false); });
             // Picking a sound crate also switches the sound mode to Custom_Sound_Crate.
             _horrorPg.CreateFunction("Pick In-Game Sound Crate",     new Color(1f, 0.65f, 0.3f), () => OpenCratePicker(_crateSoundPg, new[] { "Skull", "Bottle", "Glass", "Beer", "Wine", "Vase", "Pot", "Ceramic", "Bone" }, new[] { "NPC", "Gun", "Key", "Door" }, _customSoundBc, () => _unmodSoundMode.Value = (int)UnmodSoundMode.Custom_Sound_Crate, "Sound Crate"));
 
@@ -1569,10 +1569,10 @@ namespace MonsterShapeshift
             _vrPg.CreateBool("VR Gestures Enabled",     new Color(0.3f, 1f, 0.55f), _vrOn.Value, v => { _vrOn.Value = v; _prefs.SaveToFile(false); });
             // The slider floor of 0.4 matches PollVr's clamp.
             _vrPg.CreateFloat("Hold Trigger Time (sec)",new Color(1f, 0.82f, 0.28f), _vrHold.Value, 0.1f, 0.4f, 2.5f, v => { _vrHold.Value = v; _prefs.SaveToFile(false); });
-            _vrPg.CreateEnum("Shapeshift Random",      new Color(1f, 0.35f, 0.4f), (VrBinding)_vrShift.Value, v => { _vrShift.Value = (int)(VrBinding)(object)v; _prefs.SaveToFile(false); });
-            _vrPg.CreateEnum("Burst to Monster",       new Color(0.95f, 0.15f, 0.2f), (VrBinding)_vrBurst.Value, v => { _vrBurst.Value = (int)(VrBinding)(object)v; _prefs.SaveToFile(false); });
-            _vrPg.CreateEnum("Teleport Behind",        new Color(0.72f, 0.35f, 1f), (VrBinding)_vrTp.Value, v => { _vrTp.Value = (int)(VrBinding)(object)v; _prefs.SaveToFile(false); });
-            _vrPg.CreateEnum("Fake Corpse",             new Color(0.84f, 0.88f, 0.94f), (VrBinding)_vrCorpse.Value, v => { _vrCorpse.Value = (int)(VrBinding)(object)v; _prefs.SaveToFile(false); });
+            _vrPg.CreateEnum("Shapeshift Random",      new Color(1f, 0.35f, 0.4f), (VrBinding)_vrShift.Value, v => { _vrShift.Value = (int)(VrBinding)v; _prefs.SaveToFile(false); });
+            _vrPg.CreateEnum("Burst to Monster",       new Color(0.95f, 0.15f, 0.2f), (VrBinding)_vrBurst.Value, v => { _vrBurst.Value = (int)(VrBinding)v; _prefs.SaveToFile(false); });
+            _vrPg.CreateEnum("Teleport Behind",        new Color(0.72f, 0.35f, 1f), (VrBinding)_vrTp.Value, v => { _vrTp.Value = (int)(VrBinding)v; _prefs.SaveToFile(false); });
+            _vrPg.CreateEnum("Fake Corpse",             new Color(0.84f, 0.88f, 0.94f), (VrBinding)_vrCorpse.Value, v => { _vrCorpse.Value = (int)(VrBinding)v; _prefs.SaveToFile(false); });
 
             _skinPg.RemoveAll();
             _skinPg.CreateFunction("Set Current Avatar as Monster", new Color(0.35f, 1f, 0.45f), () => { string b = BoneLib.Player.RigManager?.AvatarCrate?.Barcode?.ID; if (string.IsNullOrEmpty(b)) return; _monsterBc.Value = b; _prefs.SaveToFile(false); Toast("Monster Saved", b); });
@@ -1696,7 +1696,7 @@ namespace MonsterShapeshift
             _pickPg.RemoveAll();
             var list = OtherPlayers();
             if (list.Count == 0) _pickPg.CreateFunction("No players found (Try Test Bot!).", Color.gray, () => { });
-            else foreach (var pl in list) { NetworkPlayer cap = pl; _pickPg.CreateFunction("Copy: " + TagName(cap), new Color(0.4f, 0.95f, 1f), () => ShiftTo(cap)); _pickPg.CreateFunction("TP Behind: " + TagName(cap), new Color(0.75f, 0.45f, 1f), () => TpBehind(cap)); }
+            else foreach (var pl in list) { _pickPg.CreateFunction("Copy: " + TagName(pl), new Color(0.4f, 0.95f, 1f), () => ShiftTo(pl)); _pickPg.CreateFunction("TP Behind: " + TagName(pl), new Color(0.75f, 0.45f, 1f), () => TpBehind(pl)); }
             Menu.OpenPage(_pickPg);
         }
 
@@ -1731,7 +1731,7 @@ namespace MonsterShapeshift
 
             // 255 means no gaslight target. In that case the victim check in
             // HandleRemoteFusionEvent gives no one the illusion.
-            byte sid = (byte)255; string group = "";
+            byte sid = 255; string group = "";
             if (_gaslight.Value)
             {
                 var others = OtherPlayers(); var filtered = new List<NetworkPlayer>();
@@ -2140,8 +2140,8 @@ namespace MonsterShapeshift
             Collider col = h.collider;
             // Rejects triggers, anything on a player rig, moving rigidbodies and hits nearer than
             // minD.
-            if (col == null || col.isTrigger || h.distance < minD || ((Component)col).GetComponentInParent<RigManager>() != null || (h.rigidbody != null && !h.rigidbody.isKinematic)) return false;
-            string name = ((Component)col).gameObject.name ?? "";
+            if (col == null || col.isTrigger || h.distance < minD || col.GetComponentInParent<RigManager>() != null || (h.rigidbody != null && !h.rigidbody.isKinematic)) return false;
+            string name = col.gameObject.name ?? "";
             // Colliders whose names suggest invisible geometry are rejected so blood and teleports
             // do not land on them.
             if (name.IndexOf("barrier", StringComparison.OrdinalIgnoreCase) >= 0 || name.IndexOf("bound", StringComparison.OrdinalIgnoreCase) >= 0 || name.IndexOf("clip", StringComparison.OrdinalIgnoreCase) >= 0 || name.IndexOf("invisible", StringComparison.OrdinalIgnoreCase) >= 0 || name.IndexOf("trigger", StringComparison.OrdinalIgnoreCase) >= 0 || name.IndexOf("volume", StringComparison.OrdinalIgnoreCase) >= 0 || name.IndexOf("zone", StringComparison.OrdinalIgnoreCase) >= 0 || name.IndexOf("blocker", StringComparison.OrdinalIgnoreCase) >= 0) return false;
