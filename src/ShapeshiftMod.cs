@@ -1873,20 +1873,20 @@ namespace MonsterShapeshift
                 // depths.
                 w1 = 0.997f*w1+x*0.029f; w2 = 0.985f*w2+x*0.032f; w3 = 0.95f*w3+x*0.048f;
                 float core = (w1+w2+w3+x*0.14f)*1.8f; float trig = 0f;
-                for (int k=0; k<impacts.Count; k++) { float dt = t - impacts[k].t; if (dt>=0 && dt<0.014f) trig += (x*0.8f + Mathf.Sin(6.2831855f*impacts[k].f*dt)*0.5f)*Mathf.Exp(-dt*240f)*impacts[k].amt; }
+                for (int k=0; k<impacts.Count; k++) { float dt = t - impacts[k].t; if (dt>=0 && dt<0.014f) trig += (x*0.8f + Mathf.Sin(2f*Mathf.PI*impacts[k].f*dt)*0.5f)*Mathf.Exp(-dt*240f)*impacts[k].amt; }
                 float slF = 260f + 190f*Mathf.Sin(72.25663f*t + Mathf.Sin(169.64601f*t)); slF = Mathf.Clamp(slF, 80f, 1200f);
                 // State-variable filter with coefficient 2·sin(π·fc/fs). At 260 Hz that is
                 // 2·sin(π·260/44100) ≈ 0.037.
-                float lp = 2f*Mathf.Sin(3.1415927f*slF/44100f); l1+=lp*l2; l2+=lp*(core*0.85f + trig*0.9f - l1 - 0.28f*l2);
-                float sl2F = 920f + 420f*Mathf.Sin(119.38052f*t); float lp2 = 2f*Mathf.Sin(3.1415927f*sl2F/44100f); b1+=lp2*b2; b2+=lp2*(trig*1.4f + x*0.25f - b1 - 0.35f*b2);
+                float lp = 2f*Mathf.Sin(Mathf.PI*slF/44100f); l1+=lp*l2; l2+=lp*(core*0.85f + trig*0.9f - l1 - 0.28f*l2);
+                float sl2F = 920f + 420f*Mathf.Sin(119.38052f*t); float lp2 = 2f*Mathf.Sin(Mathf.PI*sl2F/44100f); b1+=lp2*b2; b2+=lp2*(trig*1.4f + x*0.25f - b1 - 0.35f*b2);
                 float slam = 0f;
                 if (t>=0.11f && t<0.17f) { float dt=t-0.11f; slam += (x*1.1f + Mathf.Sin(7414.1587f*dt)*0.6f)*Mathf.Exp(-dt*140f)*1.35f; }
                 if (t>=0.18f && t<0.25f) { float dt=t-0.18f; slam += (x*1f + Mathf.Sin(5403.5396f*dt)*0.55f)*Mathf.Exp(-dt*110f)*1.15f; }
                 float crack = 0f;
-                if (t>=0.12f && t<0.35f) { float cF = 28f + 95f*Mathf.Exp(-(t-0.12f)*42f); pv += 6.2831855f*cF/44100f; crack = Mathf.Sin(pv)*Mathf.Exp(-(t-0.12f)*18f)*1.4f; }
+                if (t>=0.12f && t<0.35f) { float cF = 28f + 95f*Mathf.Exp(-(t-0.12f)*42f); pv += 2f*Mathf.PI*cF/44100f; crack = Mathf.Sin(pv)*Mathf.Exp(-(t-0.12f)*18f)*1.4f; }
                 float drip = 0f;
-                for (int k=0; k<drops.Count; k++) { float dt=t-drops[k].t0; if(dt>=0 && dt<0.085f) { float f=drops[k].f0*Mathf.Exp(-dt*14f); drip += (Mathf.Sin(6.2831855f*f*dt)*0.8f + core*0.65f)*Mathf.Exp(-dt/drops[k].dec)*drops[k].amt; } }
-                float l3F = 520f; float dr = 2f*Mathf.Sin(3.1415927f*l3F/44100f); pu += dr*ph; ph += dr*(drip - pu - 0.45f*ph);
+                for (int k=0; k<drops.Count; k++) { float dt=t-drops[k].t0; if(dt>=0 && dt<0.085f) { float f=drops[k].f0*Mathf.Exp(-dt*14f); drip += (Mathf.Sin(2f*Mathf.PI*f*dt)*0.8f + core*0.65f)*Mathf.Exp(-dt/drops[k].dec)*drops[k].amt; } }
+                float l3F = 520f; float dr = 2f*Mathf.Sin(Mathf.PI*l3F/44100f); pu += dr*ph; ph += dr*(drip - pu - 0.45f*ph);
                 float env = Mathf.Exp(-t*5.2f); float rip = Mathf.Clamp01((t-0.06f)/0.06f)*Mathf.Exp(-Mathf.Max(0f,t-0.14f)*3.1f);
                 float final = (b2*env*1.35f) + (l2*(env*0.7f + rip*1.85f)) + (core*rip*0.65f) + slam + crack + (ph*1.2f + drip*0.55f);
                 // Soft clip x/(1+0.65|x|), a 4 ms fade-in and a 160 ms fade-out to the end, then a
@@ -1909,9 +1909,9 @@ namespace MonsterShapeshift
             for (int i=0; i<n; i++)
             {
                 float t = i/44100f; float x=(float)(r.NextDouble()*2.0-1.0); w1+=0.14f*(x-w1);
-                float fF = Mathf.Lerp(190f,550f, Mathf.Clamp01(t/0.45f)); float lp = 2f*Mathf.Sin(3.1415927f*fF/44100f);
+                float fF = Mathf.Lerp(190f,550f, Mathf.Clamp01(t/0.45f)); float lp = 2f*Mathf.Sin(Mathf.PI*fF/44100f);
                 l1+=lp*l2; l2+=lp*(w1-l1-0.3f*l2);
-                float env = l2*(Mathf.Sin(3.1415927f*Mathf.Clamp01(t/0.6f))*1.4f);
+                float env = l2*(Mathf.Sin(Mathf.PI*Mathf.Clamp01(t/0.6f))*1.4f);
                 float blip=0f; if(t>=0.14f && t<0.20f) blip+=(x*0.9f+Mathf.Sin(5906.1943f*(t-0.14f))*0.5f)*Mathf.Exp(-(t-0.14f)*120f)*0.85f;
                 if(t>=0.34f && t<0.41f) blip+=(x+Mathf.Sin(4523.8936f*(t-0.34f))*0.5f)*Mathf.Exp(-(t-0.34f)*105f)*0.95f;
                 float final = env + blip; final = final / (1f+Mathf.Abs(final)*0.5f) * Mathf.Clamp01((0.68f-t)/0.08f); final=Mathf.Clamp(final,-0.95f,0.95f); data[i]=final;
@@ -1932,8 +1932,8 @@ namespace MonsterShapeshift
             {
                 float t = i/44100f;
                 float beat = 0f;
-                if (t < 0.18f) { v += 6.2831855f*(36f+26f*Mathf.Exp(-t*25f))/44100f; beat += Mathf.Sin(v)*Mathf.Exp(-t*22f)*Mathf.Clamp01(t/0.008f)*0.9f; }
-                if (t >= 0.19f) { float t2=t-0.19f; lp += 6.2831855f*(42f+34f*Mathf.Exp(-t2*28f))/44100f; beat+=Mathf.Sin(lp)*Mathf.Exp(-t2*24f)*Mathf.Clamp01(t2/0.006f); }
+                if (t < 0.18f) { v += 2f*Mathf.PI*(36f+26f*Mathf.Exp(-t*25f))/44100f; beat += Mathf.Sin(v)*Mathf.Exp(-t*22f)*Mathf.Clamp01(t/0.008f)*0.9f; }
+                if (t >= 0.19f) { float t2=t-0.19f; lp += 2f*Mathf.PI*(42f+34f*Mathf.Exp(-t2*28f))/44100f; beat+=Mathf.Sin(lp)*Mathf.Exp(-t2*24f)*Mathf.Clamp01(t2/0.006f); }
                 data[i] = Mathf.Clamp(beat, -1f, 1f);
             }
             _hbClip = AudioClip.Create("Shapeshift_HB", n, 1, 44100, false); _hbClip.hideFlags=HideFlags.DontUnloadUnusedAsset; _hbClip.SetData(data,0); return _hbClip;
