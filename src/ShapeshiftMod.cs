@@ -309,7 +309,7 @@ namespace MonsterShapeshift
         /// Ends an active disguise, then clears per-scene state because objects from the old scene
         /// are gone.
         /// </summary>
-        public override void OnSceneWasUnloaded(int b, string n)
+        public override void OnSceneWasUnloaded(int buildIndex, string sceneName)
         {
             if (_disguised) Revert();
             _botCollapsed = _dead = _loopWait = _disguised = false;
@@ -1321,11 +1321,10 @@ namespace MonsterShapeshift
             p.NextSnap = now + UnityEngine.Random.Range(0.03f, Mathf.Lerp(0.11f, 0.045f, urg));
             
             // In 65% of snaps the head yaw jumps 110–180 degrees to either side, otherwise ±70.
-            // The value goes into the Y component of the Euler vector below.
-            float headZ = UnityEngine.Random.value > 0.35f ? (UnityEngine.Random.value > 0.5f ? 1f : -1f) * UnityEngine.Random.Range(110f, 180f) : UnityEngine.Random.Range(-70f, 70f);
+            float headYaw = UnityEngine.Random.value > 0.35f ? (UnityEngine.Random.value > 0.5f ? 1f : -1f) * UnityEngine.Random.Range(110f, 180f) : UnityEngine.Random.Range(-70f, 70f);
             // The head gets its own clamp of 0.4–1.3 so its large angles do not grow as far as the
             // other bones at high intensity.
-            p.Head = new Vector3(UnityEngine.Random.Range(-55f, 60f), headZ, UnityEngine.Random.Range(-75f, 75f)) * Mathf.Clamp(inten, 0.4f, 1.3f);
+            p.Head = new Vector3(UnityEngine.Random.Range(-55f, 60f), headYaw, UnityEngine.Random.Range(-75f, 75f)) * Mathf.Clamp(inten, 0.4f, 1.3f);
             p.Neck  = new Vector3(UnityEngine.Random.Range(-30f, 30f), UnityEngine.Random.Range(-45f, 45f), UnityEngine.Random.Range(-35f, 35f)) * inten;
             p.Chest = new Vector3(UnityEngine.Random.Range(-18f, 22f), UnityEngine.Random.Range(-25f, 25f), UnityEngine.Random.Range(-22f, 22f)) * inten;
             p.ArmL  = new Vector3(UnityEngine.Random.Range(-35f, 35f), UnityEngine.Random.Range(-30f, 30f), UnityEngine.Random.Range(-40f, 40f)) * inten;
@@ -1731,7 +1730,7 @@ namespace MonsterShapeshift
 
             // 255 means no gaslight target. In that case the victim check in
             // HandleRemoteFusionEvent gives no one the illusion.
-            byte sid = 255; string group = "";
+            byte sid = 255; string victimName = "";
             if (_gaslight.Value)
             {
                 var others = OtherPlayers(); var filtered = new List<NetworkPlayer>();
@@ -1742,7 +1741,7 @@ namespace MonsterShapeshift
                 if (filtered.Count > 0)
                 {
                     var pick = filtered[_rng.Next(filtered.Count)];
-                    sid = pick.PlayerID.SmallID; group = TagName(pick);
+                    sid = pick.PlayerID.SmallID; victimName = TagName(pick);
                 }
             }
 
@@ -1758,7 +1757,7 @@ namespace MonsterShapeshift
             _nextHb = _nextDrip = 0f; _disguiseName = cleanName; _disguiseBc = bc;
 
             Relay(0, orig, sid, dur, bc, _monsterBc.Value);
-            Toast("Identity Stolen!", sid == 255 ? $"Became {cleanName} ({dur:0}s)" : $"Became {cleanName} ({dur:0}s)\n({group} sees MONSTER!)");
+            Toast("Identity Stolen!", sid == 255 ? $"Became {cleanName} ({dur:0}s)" : $"Became {cleanName} ({dur:0}s)\n({victimName} sees MONSTER!)");
         }
 
         /// <summary>
@@ -1927,13 +1926,13 @@ namespace MonsterShapeshift
         {
             if (_hbClip != null) return _hbClip;
             int n = (int)(44100f * 0.55f); float[] data = new float[n];
-            float lp=0f, v=0f;
+            float phase2=0f, phase1=0f;
             for(int i=0; i<n; i++)
             {
                 float t = i/44100f;
                 float beat = 0f;
-                if (t < 0.18f) { v += 2f*Mathf.PI*(36f+26f*Mathf.Exp(-t*25f))/44100f; beat += Mathf.Sin(v)*Mathf.Exp(-t*22f)*Mathf.Clamp01(t/0.008f)*0.9f; }
-                if (t >= 0.19f) { float t2=t-0.19f; lp += 2f*Mathf.PI*(42f+34f*Mathf.Exp(-t2*28f))/44100f; beat+=Mathf.Sin(lp)*Mathf.Exp(-t2*24f)*Mathf.Clamp01(t2/0.006f); }
+                if (t < 0.18f) { phase1 += 2f*Mathf.PI*(36f+26f*Mathf.Exp(-t*25f))/44100f; beat += Mathf.Sin(phase1)*Mathf.Exp(-t*22f)*Mathf.Clamp01(t/0.008f)*0.9f; }
+                if (t >= 0.19f) { float t2=t-0.19f; phase2 += 2f*Mathf.PI*(42f+34f*Mathf.Exp(-t2*28f))/44100f; beat+=Mathf.Sin(phase2)*Mathf.Exp(-t2*24f)*Mathf.Clamp01(t2/0.006f); }
                 data[i] = Mathf.Clamp(beat, -1f, 1f);
             }
             _hbClip = AudioClip.Create("Shapeshift_HB", n, 1, 44100, false); _hbClip.hideFlags=HideFlags.DontUnloadUnusedAsset; _hbClip.SetData(data,0); return _hbClip;
