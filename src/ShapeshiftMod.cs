@@ -367,7 +367,7 @@ namespace MonsterShapeshift
         {
             float now = Time.unscaledTime;
 
-            // Poison glitchy twitch + head snaps rig screen look (Local Player Only)
+            // Glitchy twitch and head snaps on the local rig (local player only)
             if (_disguised && _twitch.Value && BoneLib.Player.RigManager != null)
             {
                 float rem = _revertAt - now;
