@@ -2071,8 +2071,9 @@ namespace MonsterShapeshift
                 g.transform.position = h.point + h.normal * 0.005f; g.transform.rotation = Quaternion.LookRotation(-h.normal); g.transform.Rotate(0f, 0f, UnityEngine.Random.Range(0f, 360f), Space.Self);
                 float sc = UnityEngine.Random.Range(0.18f, 0.36f); Vector3 os = new Vector3(sc, sc, 1f); g.transform.localScale = os;
                 MeshRenderer mr = g.GetComponent<MeshRenderer>(); if (mr != null) mr.sharedMaterial = m;
-                AddSplat(new Splat { Go = g, Mat = m, Col = c, Scale = os, Born = Time.unscaledTime, Life = Mathf.Clamp(_stickSec.Value, 5f, 90f) });
-                UnityEngine.Object.Destroy(m, Mathf.Clamp(_stickSec.Value, 5f, 90f) + 1f);
+                float life = Mathf.Clamp(_stickSec.Value, 5f, 90f);
+                AddSplat(new Splat { Go = g, Mat = m, Col = c, Scale = os, Born = Time.unscaledTime, Life = life });
+                UnityEngine.Object.Destroy(m, life + 1f);
             }
             catch { }
         }
